@@ -44,6 +44,28 @@ public class TrabalhosTeste : Base
     }
 
     [Fact]
+    public void A_camera_na_cabeca_da_Ivory_fantasma_esconde_olhos_e_boca()
+    {
+        Rodar(2);
+        var cabeca = Refs(eu).mainRenderer.bones.First(b => b.name == "Head");
+        Cena.Camera.transform.position = cabeca.TransformPoint(Vector3.up);
+        Rodar();
+        Assert.False(Desenha(Parte(eu, "Ivory_Olhos")));
+        Assert.False(Desenha(Parte(eu, "Ivory_Boca")));
+        Assert.True(Desenha(Parte(eu, "Ivory_Corpo")));
+        // Morta ela nao e fantasma: o rosto desenha mesmo com a camera ali
+        eu.data.dead = true;
+        Rodar();
+        Assert.True(Desenha(Parte(eu, "Ivory_Olhos")));
+        eu.data.dead = false;
+        Rodar();
+        Cena.Camera.transform.position = new Vector3(0f, 1.6f, -4f);
+        Rodar();
+        Assert.True(Desenha(Parte(eu, "Ivory_Olhos")));
+        Assert.True(Desenha(Parte(eu, "Ivory_Boca")));
+    }
+
+    [Fact]
     public void A_tecla_desliga_e_liga_com_aviso_relendo_o_cfg_antes()
     {
         Rodar(2);

@@ -43,7 +43,7 @@ while ((linha = Console.ReadLine()) != null)
                 else Console.WriteLine("nenhum botao para clicar");
                 break;
             case "join":
-                jogadores[p[1]] = new Player(p[1], false);
+                jogadores[p[1]] = new Player(false);
                 if (p.Length > 2) jogadores[p[1]].CustomProperties[Gerente.Chave] = p[2] == "on";
                 Cena.Scout(p[1], jogadores[p[1]]);
                 break;
@@ -51,7 +51,7 @@ while ((linha = Console.ReadLine()) != null)
                 if (p[2] == "none") jogadores[p[1]].CustomProperties.Remove(Gerente.Chave);
                 else jogadores[p[1]].CustomProperties[Gerente.Chave] = p[2] == "on";
                 break;
-            case "room": PhotonNetwork.CurrentRoom = new Room("room" + Time.frameCount); break;
+            case "room": PhotonNetwork.CurrentRoom = new Room(); break;
             case "bot": Cena.Scout(p[1], null).isBot = true; break;
             case "scoutmaster": Cena.Scout(p[1], null).data.isScoutmaster = true; break;
             case "zombie":

@@ -21,8 +21,8 @@ public static class Cena
         using (var s = new StreamReader(typeof(Cena).Assembly.GetManifestResourceStream("scout")))
             arte = new AssetBundle(s.ReadToEnd().Split('\n'));
         LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English;
-        PhotonNetwork.LocalPlayer = new Player("me", true);
-        PhotonNetwork.CurrentRoom = new Room("room1");
+        PhotonNetwork.LocalPlayer = new Player(true);
+        PhotonNetwork.CurrentRoom = new Room();
 
         var c = new GameObject("Customization").AddComponent<Customization>();
         CustomizationOption Opcao(string tex) => new CustomizationOption { texture = arte.LoadAsset<Texture2D>(tex) };

@@ -11,10 +11,9 @@ namespace Photon.Realtime
 {
     public class Player
     {
-        public readonly string NickName;
         public readonly bool IsLocal;
         public ExitGames.Client.Photon.Hashtable CustomProperties { get; } = new ExitGames.Client.Photon.Hashtable();
-        public Player(string nickName, bool isLocal) { NickName = nickName; IsLocal = isLocal; }
+        public Player(bool isLocal) { IsLocal = isLocal; }
 
         public bool SetCustomProperties(ExitGames.Client.Photon.Hashtable props)
         {
@@ -23,11 +22,7 @@ namespace Photon.Realtime
         }
     }
 
-    public class Room
-    {
-        public readonly string Name;
-        public Room(string name) { Name = name; }
-    }
+    public class Room { }
 }
 
 namespace Photon.Pun

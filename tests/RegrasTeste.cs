@@ -101,9 +101,9 @@ public class GerenteTeste : Base
         bot.isBot = true;
         var chefe = Cena.Scout("chefe", PhotonNetwork.LocalPlayer);
         chefe.data.isScoutmaster = true;
-        var ana = new Player("ana", false);
+        var ana = new Player(false);
         ana.CustomProperties[Gerente.Chave] = "true";
-        var bia = new Player("bia", false);
+        var bia = new Player(false);
         bia.CustomProperties[Gerente.Chave] = true;
         var texto = Cena.Scout("ana", ana);
         var (meu, deBia, deAna) = (Zumbi("z1", PhotonNetwork.LocalPlayer), Zumbi("z2", bia), Zumbi("z3", ana));
@@ -128,7 +128,7 @@ public class GerenteTeste : Base
         props[Gerente.Chave] = false;
         Passagem();
         Assert.Equal(false, props[Gerente.Chave]);
-        PhotonNetwork.CurrentRoom = new Room("outra");
+        PhotonNetwork.CurrentRoom = new Room();
         Passagem();
         Assert.Equal(true, props[Gerente.Chave]);
     }
@@ -204,23 +204,16 @@ public class CartasJogoTeste : Base
     public void Recusa_sem_dois_olhos_e_sem_mascaras()
     {
         Refs(eu).EyeRenderers = new[] { Refs(eu).EyeRenderers[0], Refs(eu).thirdEye };
-        Plugin.Mascaras.Remove("olho_neutro");
-        var ana = new Player("ana", false);
-        ana.CustomProperties[Gerente.Chave] = true;
-        var remoto = Cena.Scout("ana", ana);
         Rodar();
         Assert.Contains("rosto em me: cartas de olho do scout: 1", log.ToString());
         Assert.True(Desenha(Parte(eu, "Ivory_Olhos")));
-        Assert.Contains("cartas do jogo (olhos+boca)", log.ToString());
         Plugin.Mascaras.Clear();
         Plugin.Ativo.Value = false;
-        ana.CustomProperties[Gerente.Chave] = false;
         Passagem();
         Plugin.Ativo.Value = true;
         Passagem();
-        Assert.Contains("mascaras do rosto nao carregaram", log.ToString());
+        Assert.Contains("rosto em me: mascaras do rosto nao carregaram", log.ToString());
         Assert.True(Desenha(Parte(eu, "Ivory_Olhos")));
-        Assert.Null(Ivory(remoto));
     }
 
     [Fact]

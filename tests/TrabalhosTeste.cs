@@ -117,7 +117,7 @@ public class TrabalhosTeste : Base
     [Fact]
     public void Sincronia_envia_ivory_on_e_o_remoto_mostra_so_com_a_propriedade_verdadeira()
     {
-        var ana = new Player("ana", false);
+        var ana = new Player(false);
         var remoto = Cena.Scout("ana", ana);
         Rodar();
         Assert.Equal(true, PhotonNetwork.LocalPlayer.CustomProperties[Gerente.Chave]);
@@ -220,7 +220,7 @@ public class TrabalhosTeste : Base
         Assert.All(escondidos, r => Assert.False(r.forceRenderingOff));
 
         Plugin.Ativo.Value = true;
-        var bia = new Player("bia", false);
+        var bia = new Player(false);
         bia.CustomProperties[Gerente.Chave] = true;
         var semRig = Cena.Scout("bia", bia);
         Refs(semRig).mainRenderer = null;

@@ -152,6 +152,7 @@ namespace UnityEngine
     {
         bool ligado = true;
         internal bool acordado, comecou;
+        internal int ordem;
         public bool enabled
         {
             get => ligado;
@@ -291,8 +292,8 @@ namespace UnityEngine
 
         internal static void Acordar(Behaviour b)
         {
-            int ordem(Behaviour x) => x.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
-            int i = comportamentos.FindIndex(x => ordem(x) > ordem(b));
+            b.ordem = b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            int i = comportamentos.FindIndex(x => x.ordem > b.ordem);
             comportamentos.Insert(i < 0 ? comportamentos.Count : i, b);
             Mensagem(b, "Awake");
             b.acordado = true;

@@ -366,8 +366,9 @@ public class IvoryAvatar : MonoBehaviour
         foreach (var m in todos.Concat(new[] { mOlhos, mBoca }).Where(x => x != null).Distinct())
         {
             if (m.HasProperty(Opacity)) espelhoOpacidade.Add(m);
-            // The tint read here is the base that the stone effect blends from.
-            if (m.HasProperty(Tint) && m != mCor) tintaBase[m] = m.GetColor(Tint);
+            // The tint read here is the base that the stone effect blends from. The player-colour
+            // clone stays out; without one, mCor is the atlas itself, which does turn to stone.
+            if (m.HasProperty(Tint) && (m != mCor || m == mainRosto)) tintaBase[m] = m.GetColor(Tint);
         }
     }
 

@@ -207,6 +207,12 @@ public class TrabalhosTeste : Base
         Assert.Equal(new Color(0.56f, 0.55f, 0.53f), atlas.GetColor("_Tint"));
         Assert.False(Desenha(Parte(eu, "Ivory_Costas")));
         Assert.True(Desenha(Parte(eu, "Ivory_Corpo")));
+        // Sem PlayerColor o atlas tambem faz as vezes do material de cor, e vira pedra do mesmo jeito
+        Plugin.CorJogador.Value = Plugin.Ativo.Value = false;
+        Passagem();
+        Plugin.Ativo.Value = true;
+        Passagem();
+        Assert.Equal(new Color(0.56f, 0.55f, 0.53f), Parte(eu, "Ivory_Corpo").sharedMaterials.First(m => m.name == "IV_Atlas").GetColor("_Tint"));
     }
 
     [Fact]

@@ -12,7 +12,7 @@ namespace IvoryPeak
         /// Fixed simulation step of 1/60 s. Frame time is banked in acumulado and spent in whole
         /// steps, so the swing does not depend on frame rate.
         /// </summary>
-        private const float Passo1 = 0.016666668f;
+        private const float PassoFixo = 0.016666668f;
 
         private const float Amortecer = 0.12f;
 
@@ -49,35 +49,35 @@ namespace IvoryPeak
             {
                 if (!ossos.TryGetValue(c.pai, out var pai)) continue;
                 var cadeia = new List<Transform>();
-                foreach (var n in c.ossos) if (ossos.TryGetValue(n, out var o)) cadeia.Add(o);
+                foreach (var nome in c.ossos) if (ossos.TryGetValue(nome, out var o)) cadeia.Add(o);
                 // Skips the whole chain if any listed bone is missing, because node i+1 must be
                 // the tail of bone i.
                 if (cadeia.Count == 0 || cadeia.Count != c.ossos.Length) continue;
 
                 // The node arrays hold n+1 entries. Node 0 is the chain root and node i+1 is the
                 // tail of bone i.
-                int n2 = cadeia.Count;
+                int n = cadeia.Count;
                 // A higher gravidade gives a looser pull toward rest: 0 gives 0.3 and 1 gives
                 // 0.05. Gravity is scaled as well, so gravidade 0.5 gives 9.81*0.5*6 = 29.43.
                 var m = new Mola
                 {
                     pai = pai,
                     ossos = cadeia.ToArray(),
-                    restRot = new Quaternion[n2],
-                    restCauda = new Vector3[n2],
-                    comp = new float[n2],
-                    p = new Vector3[n2 + 1],
-                    pp = new Vector3[n2 + 1],
-                    alvo = new Vector3[n2 + 1],
+                    restRot = new Quaternion[n],
+                    restCauda = new Vector3[n],
+                    comp = new float[n],
+                    p = new Vector3[n + 1],
+                    pp = new Vector3[n + 1],
+                    alvo = new Vector3[n + 1],
                     limite = c.limite, colide = c.colide,
                     rigidez = Mathf.Lerp(0.3f, 0.05f, c.gravidade),
                     gravidade = 9.81f * c.gravidade * 6f,
                 };
-                for (int i = 0; i < n2; i++)
+                for (int i = 0; i < n; i++)
                 {
                     m.restRot[i] = cadeia[i].localRotation;
                     Vector3 depois;
-                    if (i < n2 - 1)
+                    if (i < n - 1)
                     {
                         // osso da frente: a cauda fica em cima dele
                         depois = cadeia[i + 1].position;
@@ -85,15 +85,15 @@ namespace IvoryPeak
                     else
                     {
                         // ultimo osso: estende pra fora da cadeia
-                        float f = n2 > 1 ? Vector3.Distance(cadeia[i - 1].position, cadeia[i].position) : 0.08f;
+                        float f = n > 1 ? Vector3.Distance(cadeia[i - 1].position, cadeia[i].position) : 0.08f;
                         var dir = cadeia[i].up;
-                        if (n2 > 1)
+                        if (n > 1)
                         {
-                            var d3 = (cadeia[i].position - cadeia[i - 1].position).normalized;
+                            var seg = (cadeia[i].position - cadeia[i - 1].position).normalized;
                             // If the previous bone's up axis is more than about 26 degrees (dot
                             // below 0.9) off the last segment, the tail continues along that
                             // segment instead.
-                            if (Vector3.Dot(cadeia[i - 1].up, d3) < 0.9f) dir = d3;
+                            if (Vector3.Dot(cadeia[i - 1].up, seg) < 0.9f) dir = seg;
                         }
                         depois = cadeia[i].position + dir * f;
                     }
@@ -109,29 +109,29 @@ namespace IvoryPeak
             dt = Mathf.Clamp(dt, 0f, 0.1f);
             // dt is capped at 0.1 and the bank at 4 steps, so a long frame runs at most 4 steps
             // instead of piling up.
-            acumulado = Mathf.Min(acumulado + dt, 4f * Passo1);
+            acumulado = Mathf.Min(acumulado + dt, 4f * PassoFixo);
             int passos = 0;
-            while (acumulado >= Passo1) { acumulado -= Passo1; passos++; }
-            foreach (var m in molas) Mola1(m, passos);
+            while (acumulado >= PassoFixo) { acumulado -= PassoFixo; passos++; }
+            foreach (var m in molas) Simular(m, passos);
         }
 
-        private void Mola1(Mola m, int passos)
+        private void Simular(Mola m, int passos)
         {
             int n = m.ossos.Length;
 
             // Bones go back to rest before the targets are read. Otherwise the swing applied last
             // frame would be added on top again.
-            for (int i0 = 0; i0 < n; i0++) m.ossos[i0].localRotation = m.restRot[i0];
+            for (int i = 0; i < n; i++) m.ossos[i].localRotation = m.restRot[i];
 
             m.alvo[0] = m.ossos[0].position;
-            for (int i0 = 0; i0 < n; i0++) m.alvo[i0 + 1] = m.ossos[i0].TransformPoint(m.restCauda[i0]);
+            for (int i = 0; i < n; i++) m.alvo[i + 1] = m.ossos[i].TransformPoint(m.restCauda[i]);
 
             var pNovo = m.pai.position;
             // A first run, or a parent jump of more than 2 units (sqrMagnitude 4), snaps every
             // node to rest so the hair does not whip across the jump.
             if (!m.iniciado || (pNovo - m.paiAnt).sqrMagnitude > 4f)
             {
-                for (int i0 = 0; i0 <= n; i0++) { m.p[i0] = m.alvo[i0]; m.pp[i0] = m.alvo[i0]; }
+                for (int i = 0; i <= n; i++) { m.p[i] = m.alvo[i]; m.pp[i] = m.alvo[i]; }
                 m.iniciado = true;
                 m.paiAnt = pNovo;
             }
@@ -140,19 +140,19 @@ namespace IvoryPeak
             // back.
             var delta = (pNovo - m.paiAnt) * Seguir;
             m.paiAnt = pNovo;
-            for (int i0 = 1; i0 <= n; i0++) { m.p[i0] += delta; m.pp[i0] += delta; }
+            for (int i = 1; i <= n; i++) { m.p[i] += delta; m.pp[i] += delta; }
             m.p[0] = m.alvo[0];
 
             float maximo = m.limite * Mathf.Deg2Rad;
 
             for (int s = 0; s < passos; s++)
             {
-                for (int i0 = 1; i0 <= n; i0++)
+                for (int i = 1; i <= n; i++)
                 {
-                    var veloc = (m.p[i0] - m.pp[i0]) * (1f - Amortecer);
-                    m.pp[i0] = m.p[i0];
-                    m.p[i0] += veloc + Vector3.down * (m.gravidade * Passo1 * Passo1);
-                    m.p[i0] += (m.alvo[i0] - m.p[i0]) * m.rigidez;
+                    var veloc = (m.p[i] - m.pp[i]) * (1f - Amortecer);
+                    m.pp[i] = m.p[i];
+                    m.p[i] += veloc + Vector3.down * (m.gravidade * PassoFixo * PassoFixo);
+                    m.p[i] += (m.alvo[i] - m.p[i]) * m.rigidez;
                 }
                 Restringir(m, maximo);
             }
@@ -161,17 +161,17 @@ namespace IvoryPeak
             if (passos == 0) Restringir(m, maximo);
 
             // Aplica todos os nos de uma vez, so depois de toda a cadeia simulada.
-            for (int i0 = 0; i0 < n; i0++)
+            for (int i = 0; i < n; i++)
             {
-                var o = m.ossos[i0];
+                var o = m.ossos[i];
                 // This is recomputed per bone from the current transform, because rotating a
                 // parent bone has already moved this one.
-                var atualD = o.TransformPoint(m.restCauda[i0]) - o.position;
-                var queraD = m.p[i0 + 1] - o.position;
+                var atualD = o.TransformPoint(m.restCauda[i]) - o.position;
+                var desejadoD = m.p[i + 1] - o.position;
                 // Near-zero vectors are skipped so FromToRotation never gets a degenerate
                 // direction.
-                if (atualD.sqrMagnitude > 1e-10f && queraD.sqrMagnitude > 1e-10f)
-                    o.rotation = Quaternion.FromToRotation(atualD, queraD) * o.rotation;
+                if (atualD.sqrMagnitude > 1e-10f && desejadoD.sqrMagnitude > 1e-10f)
+                    o.rotation = Quaternion.FromToRotation(atualD, desejadoD) * o.rotation;
             }
         }
 

@@ -278,7 +278,7 @@ public class IvoryAvatar : MonoBehaviour
         var mats = refs.mainRenderer.sharedMaterials;
         var roupa = RoupaDoJogo() ?? (mats.Length > 1 ? mats[1] : null);
         Material pele = mats.Length > 0 ? mats[0] : null;
-        Material mainRosto = null, mouthRosto = null, accRosto = null;
+        Material mAtlas = null, mPele = null, mVidro = null;
         mCor = null;
         temFantasma = false;
 
@@ -287,12 +287,12 @@ public class IvoryAvatar : MonoBehaviour
         if (gameShader && estatua)
         {
             // Estátua: cópia por instância do material da malha Statue.
-            Material rv = estatuaCorpo != null ? estatuaCorpo.sharedMaterial : null;
+            Material pedra = estatuaCorpo != null ? estatuaCorpo.sharedMaterial : null;
             // With the Statue material, its own texture is kept and the atlas is applied only to
             // the roupa fallback. Every slot shares this one material.
-            mainRosto = rv != null ? Novo(rv, "IV_Pedra") : Novo(roupa, "IV_Atlas");
-            if (rv == null) Textura(mainRosto, atlas);
-            mouthRosto = accRosto = mCor = mainRosto;
+            mAtlas = pedra != null ? Novo(pedra, "IV_Pedra") : Novo(roupa, "IV_Atlas");
+            if (pedra == null) Textura(mAtlas, atlas);
+            mPele = mVidro = mCor = mAtlas;
         }
         else if (gameShader)
         {
@@ -300,20 +300,20 @@ public class IvoryAvatar : MonoBehaviour
             Textura(mat, atlas);
             F(mat, "_UseSkinTone", 0f);
             F(mat, "_StatusGlow", 0f);
-            mainRosto = mat;
-            accRosto = mat;
+            mAtlas = mat;
+            mVidro = mat;
             bool peleBase = pele != null && pele.HasProperty(MainTex);
 
             // PeleScout ligado: a base usa um clone do material da pele do scout.
             if (Plugin.PeleScout.Value && peleBase)
             {
-                mouthRosto = Novo(pele, "IV_AtlasPele");
-                Textura(mouthRosto, atlas);
-                F(mouthRosto, "_UseSkinTone", 0f);
-                F(mouthRosto, "_StatusGlow", 0f);
-                if (mouthRosto.HasProperty(Tint)) mouthRosto.SetColor(Tint, Color.white);
+                mPele = Novo(pele, "IV_AtlasPele");
+                Textura(mPele, atlas);
+                F(mPele, "_UseSkinTone", 0f);
+                F(mPele, "_StatusGlow", 0f);
+                if (mPele.HasProperty(Tint)) mPele.SetColor(Tint, Color.white);
             }
-            else { mouthRosto = mainRosto; }
+            else { mPele = mAtlas; }
 
             // CorJogador ligado: clone da pele com _UseSkinTone=1 para a cor do jogador.
             if (Plugin.CorJogador.Value && peleBase)
@@ -323,7 +323,7 @@ public class IvoryAvatar : MonoBehaviour
                 F(mCor, "_UseSkinTone", 1f);
                 F(mCor, "_StatusGlow", 0f);
             }
-            else { mCor = mainRosto; }
+            else { mCor = mAtlas; }
             // Whether the game's ghost property exists decides if the first-person body can be
             // drawn at all.
             temFantasma = mat.HasProperty(Ghost);
@@ -338,11 +338,11 @@ public class IvoryAvatar : MonoBehaviour
             {
                 string nome = atuais[i] != null ? atuais[i].name : "";
                 if (nome.StartsWith("IC_Olhos") || nome.StartsWith("IC_Boca"))
-                    atuais[i] = Carta(atuais[i], nome, gameShader ? (mouthRosto ?? mainRosto) : null, roupa);
-                else if (mainRosto != null && nome.StartsWith("IC_AtlasCor")) atuais[i] = mCor;
-                else if (mainRosto != null && nome.StartsWith("IC_AtlasVidro")) atuais[i] = accRosto;
-                else if (mainRosto != null && nome.StartsWith("IC_AtlasPele")) atuais[i] = mouthRosto;
-                else if (mainRosto != null && nome.StartsWith("IC_Atlas")) atuais[i] = mainRosto;
+                    atuais[i] = Carta(atuais[i], nome, gameShader ? (mPele ?? mAtlas) : null, roupa);
+                else if (mAtlas != null && nome.StartsWith("IC_AtlasCor")) atuais[i] = mCor;
+                else if (mAtlas != null && nome.StartsWith("IC_AtlasVidro")) atuais[i] = mVidro;
+                else if (mAtlas != null && nome.StartsWith("IC_AtlasPele")) atuais[i] = mPele;
+                else if (mAtlas != null && nome.StartsWith("IC_Atlas")) atuais[i] = mAtlas;
                 else if (atuais[i] != null) atuais[i] = Novo(atuais[i], "IV_" + nome);
                 // Captured after the swap, so these are the card materials actually in use. If
                 // several match, the last one wins.
@@ -356,7 +356,7 @@ public class IvoryAvatar : MonoBehaviour
         // Estátua: sem espelho de status, opacidade nem tinta.
         if (estatua) return;
 
-        var todos = new[] { mainRosto, mouthRosto, mCor, accRosto }
+        var todos = new[] { mAtlas, mPele, mCor, mVidro }
             .Where(x => x != null).Distinct().ToList();
         foreach (var m in todos)
         {
@@ -368,7 +368,7 @@ public class IvoryAvatar : MonoBehaviour
             if (m.HasProperty(Opacity)) espelhoOpacidade.Add(m);
             // The tint read here is the base that the stone effect blends from. The player-colour
             // clone stays out; without one, mCor is the atlas itself, which does turn to stone.
-            if (m.HasProperty(Tint) && (m != mCor || m == mainRosto)) tintaBase[m] = m.GetColor(Tint);
+            if (m.HasProperty(Tint) && (m != mCor || m == mAtlas)) tintaBase[m] = m.GetColor(Tint);
         }
     }
 
@@ -537,8 +537,8 @@ public class IvoryAvatar : MonoBehaviour
         {
             int id = gameObject.GetInstanceID();
             // Failures are counted per GameObject instance id across components.
-            Falhas.TryGetValue(id, out int nHere); Falhas[id] = nHere + 1;
-            Plugin.Log.LogError($"IvoryAvatar.Quadro ({nHere + 1}a falha em {name}): {e}");
+            Falhas.TryGetValue(id, out int anteriores); Falhas[id] = anteriores + 1;
+            Plugin.Log.LogError($"IvoryAvatar.Quadro ({anteriores + 1}a falha em {name}): {e}");
             pronto = false;
             enabled = false;
             // Destroying the component runs OnDestroy, and so Desmontar. That turns the game's
@@ -773,11 +773,11 @@ public class IvoryAvatar : MonoBehaviour
         {
             // The game cards have no dead or dizzy mood, so those fall back to neutral. While
             // talking, the game mouth mask stays neutral.
-            string mood = olho == "morta" || olho == "tonta" ? "neutro" : olho;
-            string mid = falando ? "neutra" : bo;
-            Plugin.Mascaras.TryGetValue($"olho_{mood}", out var ca);
-            Plugin.Mascaras.TryGetValue($"boca_{mid}", out var cb);
-            cartas.Aplicar(ca, cb);
+            string humor = olho == "morta" || olho == "tonta" ? "neutro" : olho;
+            string humorBoca = falando ? "neutra" : bo;
+            Plugin.Mascaras.TryGetValue($"olho_{humor}", out var cartaOlho);
+            Plugin.Mascaras.TryGetValue($"boca_{humorBoca}", out var cartaBoca);
+            cartas.Aplicar(cartaOlho, cartaBoca);
             if (!cartas.TemBoca) Proprias(null, "boca_" + bo);
         }
         else Proprias("olhos_" + olho, "boca_" + bo);

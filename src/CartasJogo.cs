@@ -33,31 +33,31 @@ namespace IvoryPeak
             if (Plugin.Mascaras.Count == 0) { motivo = "mascaras do rosto nao carregaram"; return null; }
             if (refs == null || refs.EyeRenderers == null) { motivo = "sem EyeRenderers"; return null; }
 
-            var pop = new CartasJogo();
-            var ball = refs.thirdEye != null ? refs.thirdEye.transform : null;
+            var cartas = new CartasJogo();
+            var terceiro = refs.thirdEye != null ? refs.thirdEye.transform : null;
             foreach (var r in refs.EyeRenderers)
             {
                 if (r == null) continue;
                 // The third eye is excluded both by hierarchy and by name.
-                if (ball != null && r.transform.IsChildOf(ball)) continue;
+                if (terceiro != null && r.transform.IsChildOf(terceiro)) continue;
                 if (r.name.IndexOf("Third", System.StringComparison.OrdinalIgnoreCase) >= 0) continue;
                 var mat = r.sharedMaterial;
                 if (mat == null || !mat.HasProperty(MainTex) || !mat.HasProperty(EyePos)) continue;
                 if (r.transform.parent == null) continue;
-                pop.olhos.Add(r);
+                cartas.olhos.Add(r);
             }
             // Exactly two eye renderers are required. Any other count aborts with the count in
             // motivo.
-            if (pop.olhos.Count != 2) { motivo = "cartas de olho do scout: " + pop.olhos.Count; return null; }
+            if (cartas.olhos.Count != 2) { motivo = "cartas de olho do scout: " + cartas.olhos.Count; return null; }
 
-            var manual = refs.mouthRenderer;
-            if (Plugin.BocaJogo.Value && manual != null && manual.sharedMaterial != null
-                && manual.sharedMaterial.HasProperty(MainTex) && manual.sharedMaterial.HasProperty(TalkSprite)
-                && manual.transform.parent != null)
-                pop.boca = manual;
+            var rBoca = refs.mouthRenderer;
+            if (Plugin.BocaJogo.Value && rBoca != null && rBoca.sharedMaterial != null
+                && rBoca.sharedMaterial.HasProperty(MainTex) && rBoca.sharedMaterial.HasProperty(TalkSprite)
+                && rBoca.transform.parent != null)
+                cartas.boca = rBoca;
 
-            pop.Cosmeticos();
-            return pop;
+            cartas.Cosmeticos();
+            return cartas;
         }
 
         private void Cosmeticos()
@@ -110,13 +110,13 @@ namespace IvoryPeak
             }
             if (Mathf.Abs(altura) > 0.001f)
             {
-                var eslado = Vector3.Cross(esq, eixo);
+                var lado = Vector3.Cross(esq, eixo);
                 // If the left axis is parallel to the parent's up, there is no side axis to tilt
                 // around.
-                if (eslado.sqrMagnitude < 1e-8f) return;
-                eslado.Normalize();
-                var up = Quaternion.AngleAxis(Mathf.Abs(altura), eslado);
-                var dn = Quaternion.AngleAxis(-Mathf.Abs(altura), eslado);
+                if (lado.sqrMagnitude < 1e-8f) return;
+                lado.Normalize();
+                var up = Quaternion.AngleAxis(Mathf.Abs(altura), lado);
+                var dn = Quaternion.AngleAxis(-Mathf.Abs(altura), lado);
                 // Positive altura takes the tilt that raises the left axis toward the parent's up.
                 t.rotation = (altura > 0f == (Vector3.Dot(up * esq, eixo) > Vector3.Dot(dn * esq, eixo)) ? up : dn) * t.rotation;
             }

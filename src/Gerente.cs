@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -15,7 +16,7 @@ namespace IvoryPeak
         bool? enviado;
         object salaEnviada;
         bool erroLogado, erroTecla, erroBotao;
-        System.Action alternarPassaporte;
+        Action alternarPassaporte;
         Key? teclaCache;
         string teclaNome = "";
 
@@ -186,13 +187,13 @@ namespace IvoryPeak
             salaEnviada = sala;
         }
 
-        readonly System.Collections.Generic.List<Character> lista = new System.Collections.Generic.List<Character>();
-        static readonly System.Reflection.FieldInfo FonteEstatua = typeof(Peak.PetrifiedScout).GetField("spawnedFromCharacter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        readonly List<Character> lista = new List<Character>();
+        static readonly FieldInfo FonteEstatua = typeof(Peak.PetrifiedScout).GetField("spawnedFromCharacter", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        static UnityEngine.Texture2D Cor(UnityEngine.Color c)
+        static Texture2D Cor(Color c)
         {
             // HideAndDontSave keeps these textures from being saved or unloaded as unused assets.
-            UnityEngine.Texture2D t = new UnityEngine.Texture2D(1, 1) { hideFlags = UnityEngine.HideFlags.HideAndDontSave };
+            Texture2D t = new Texture2D(1, 1) { hideFlags = HideFlags.HideAndDontSave };
             t.SetPixel(0, 0, c);
             t.Apply();
             return t;
@@ -203,25 +204,25 @@ namespace IvoryPeak
             // Styles are built once, on the first OnGUI call, because GUI.skin is only available
             // inside OnGUI.
             if (estiloBotao != null) return;
-            fundoOn = Cor(new UnityEngine.Color(0.16f, 0.52f, 0.30f, 0.95f));
-            fundoOff = Cor(new UnityEngine.Color(0.25f, 0.25f, 0.28f, 0.95f));
-            fundoAviso = Cor(new UnityEngine.Color(0f, 0f, 0f, 0.6f));
+            fundoOn = Cor(new Color(0.16f, 0.52f, 0.30f, 0.95f));
+            fundoOff = Cor(new Color(0.25f, 0.25f, 0.28f, 0.95f));
+            fundoAviso = Cor(new Color(0f, 0f, 0f, 0.6f));
 
-            estiloBotao = new UnityEngine.GUIStyle(UnityEngine.GUI.skin.button)
+            estiloBotao = new GUIStyle(GUI.skin.button)
             {
                 fontSize = 22,
-                fontStyle = UnityEngine.FontStyle.Bold,
-                alignment = UnityEngine.TextAnchor.MiddleCenter,
+                fontStyle = FontStyle.Bold,
+                alignment = TextAnchor.MiddleCenter,
             };
-            estiloBotao.normal.textColor = estiloBotao.hover.textColor = estiloBotao.active.textColor = UnityEngine.Color.white;
+            estiloBotao.normal.textColor = estiloBotao.hover.textColor = estiloBotao.active.textColor = Color.white;
 
-            estiloAviso = new UnityEngine.GUIStyle(UnityEngine.GUI.skin.label)
+            estiloAviso = new GUIStyle(GUI.skin.label)
             {
                 fontSize = 24,
-                fontStyle = UnityEngine.FontStyle.Bold,
-                alignment = UnityEngine.TextAnchor.MiddleCenter,
+                fontStyle = FontStyle.Bold,
+                alignment = TextAnchor.MiddleCenter,
             };
-            estiloAviso.normal.textColor = UnityEngine.Color.white;
+            estiloAviso.normal.textColor = Color.white;
             estiloAviso.normal.background = fundoAviso;
         }
 
@@ -231,7 +232,7 @@ namespace IvoryPeak
             {
                 Estilos();
                 // IMGUI desenha em pixel fisico; 1080 e a altura de referencia do layout
-                float s = UnityEngine.Screen.height / 1080f;
+                float s = Screen.height / 1080f;
 
                 PassportManager p = PassportManager.instance;
                 // The IMGUI button is drawn only while the passport is open and BotaoIvory isn't
@@ -240,23 +241,23 @@ namespace IvoryPeak
                 {
                     bool ligada = Plugin.Ativo.Value;
                     estiloBotao.normal.background = estiloBotao.hover.background = estiloBotao.active.background = ligada ? fundoOn : fundoOff;
-                    estiloBotao.fontSize = UnityEngine.Mathf.RoundToInt(22 * s);
+                    estiloBotao.fontSize = Mathf.RoundToInt(22 * s);
                     // At 1920x1080 the button spans x 1620 to 1880, leaving a 40 px right margin.
-                    if (UnityEngine.GUI.Button(new UnityEngine.Rect(Screen.width - 300 * s, 40 * s, 260 * s, 56 * s), ligada ? "IVORY: ON" : "IVORY: OFF", estiloBotao))
+                    if (GUI.Button(new Rect(Screen.width - 300 * s, 40 * s, 260 * s, 56 * s), ligada ? "IVORY: ON" : "IVORY: OFF", estiloBotao))
                         Alternar();
                 }
 
                 if (avisoTexto != null && Time.unscaledTime < avisoAte)
                 {
-                    estiloAviso.fontSize = UnityEngine.Mathf.RoundToInt(24 * s);
-                    UnityEngine.GUI.Label(new UnityEngine.Rect((Screen.width - 260 * s) / 2f, 90 * s, 260 * s, 48 * s), avisoTexto, estiloAviso);
+                    estiloAviso.fontSize = Mathf.RoundToInt(24 * s);
+                    GUI.Label(new Rect((Screen.width - 260 * s) / 2f, 90 * s, 260 * s, 48 * s), avisoTexto, estiloAviso);
                 }
             }
             catch { }
         }
 
-        UnityEngine.Texture2D fundoOn, fundoOff, fundoAviso;
-        UnityEngine.GUIStyle estiloBotao, estiloAviso;
+        Texture2D fundoOn, fundoOff, fundoAviso;
+        GUIStyle estiloBotao, estiloAviso;
         string avisoTexto;
         float avisoAte;
     }

@@ -110,9 +110,9 @@ namespace IvoryPeak
             // Only x changes. y stays on the medal button's row.
             rt.anchoredPosition = rmb.anchoredPosition + new Vector2(lado - rmb.localPosition.x, 0f);
 
-            var mo = pm.nameText != null ? pm.nameText.transform.parent : null;
-            if (mo == null) throw new System.Exception("sem nameText");
-            var nova = Object.Instantiate(mo.gameObject, raiz.transform, false);
+            var modelo = pm.nameText != null ? pm.nameText.transform.parent : null;
+            if (modelo == null) throw new System.Exception("sem nameText");
+            var nova = Object.Instantiate(modelo.gameObject, raiz.transform, false);
             nova.name = "IvoryLabel";
             // Localized text components are removed immediately, so they cannot overwrite the
             // title set below.
